@@ -1,4 +1,3 @@
-using weldaVo.Work.Model;
 using System;
 using System.Linq;
 

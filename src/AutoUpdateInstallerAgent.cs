@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Resources;
 using System.Text.RegularExpressions;
-using PelveVio.Common.AuxilliaryManagers;
 
 namespace weldaVo.Work.Tools
 {

@@ -1,5 +1,4 @@
 using System;
-using nwork.framework;
 
 namespace weldaVo.Work.Tools
 {

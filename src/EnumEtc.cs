@@ -25,4 +25,12 @@ namespace weldaVo.Work.Tools {
         Errors,
         Fatal,
     }
+
+    /// <summary>
+    /// Windows error codes that installers return.
+    /// </summary>
+    public enum WErrorConstants : uint {
+        ERROR_SUCCESS = 0,
+        ERROR_SUCCESS_REBOOT_REQUIRED = 3010,
+    }
 }

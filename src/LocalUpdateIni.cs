@@ -227,7 +227,7 @@ namespace weldaVo.Work.Tools
 
                 return false;
             }
-            else if (!Enum.TryParse(this.InstallerType, true, out installerType) || installerType == EInstallerType.None)
+            else if (!Enum.TryParse(this.InstallerType, true, out installerType) || installerType == EInstallerType.Unknown)
             {
                 error = "not supported installer type '" + this.InstallerType + "'";
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using PelveVio.Common.AuxilliaryManagers;
 
 namespace weldaVo.Work.Tools
 {

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
-using PelveVio.Common.AuxilliaryManagers;
 
 namespace weldaVo.Work.Tools
 {

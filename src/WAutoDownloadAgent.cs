@@ -1,4 +1,3 @@
-using PelveVio.Common.AuxilliaryManagers;
 using System.IO;
 
 namespace weldaVo.Work.Tools

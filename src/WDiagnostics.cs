@@ -1,4 +1,3 @@
-using PelveVio.Common.AuxilliaryManagers;
 using System;
 using System.Windows.Forms;
 

@@ -3,7 +3,6 @@ using System.Net;
 using System.Diagnostics;
 using System.Reflection;
 using System.Security.Cryptography;
-using PelveVio.Common.AuxilliaryManagers;
 
 namespace weldaVo.Work.Tools
 {

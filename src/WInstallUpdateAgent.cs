@@ -477,7 +477,7 @@ namespace weldaVo.Work.Tools
 
             if (ShouldNotifyWorkAgentUpdateInProgress())
             {
-                WorkAgentNotifierFactory.CreateInstallingNotifier()(this);
+                WorkAgentNotifierFactory.CreateInstallingNotifier().Invoke(this);
             }
 
             StopStayExec();

@@ -1,4 +1,3 @@
-using weldaVoDesktopSecurity;
 using System;
 using System.IO;
 using System.Linq;
@@ -169,7 +168,7 @@ namespace weldaVo.Work.Tools
 
 			var downloader = AutoUpdateFileDownloader.CreateInstance();
 			downloader.InProgressTickEnabled = ShouldNotifyWorkAgentUpdateInProgress();
-			downloader.InProgressTick += (sender, e) => { WorkAgentNotifierFactory.CreateDownloadNotifier()(this); };
+			downloader.InProgressTick += (sender, e) => { WorkAgentNotifierFactory.CreateDownloadNotifier().Invoke(this); };
 			WDiagnostics.PauseBeforeFirstProductDownload();
 			int result = downloader.Download(uri, fileName, localFilePath);
 			// The download return code is only logged. The file's existence and its checksum
@@ -198,7 +197,7 @@ namespace weldaVo.Work.Tools
 
 		public virtual void NotifyWorkAgent()
 		{
-			WorkAgentNotifierFactory.Create(RunningMode)(this);
+			WorkAgentNotifierFactory.Create(RunningMode).Invoke(this);
 		}
 
 		protected virtual bool Reload()

@@ -12,8 +12,6 @@ using System.Net.NetworkInformation;
 using System.Linq;
 using System.Threading.Tasks;
 
-using Integ.Diagnostics;
-
 namespace weldaVo.Work.Tools
 {
     /// <summary>
@@ -671,7 +669,7 @@ namespace weldaVo.Work.Tools
         /// <summary>
         /// Writes the message, the exception message and its stack trace as one multi-line entry.
         /// </summary>
-        public static void PublishException(ExceptionType exType, Exception ex, String message)
+        public static void PublishException(ExceptionType exType, Exception ex, String message = "")
         {
             if (Instance == null)
                 return;

@@ -1,0 +1,7 @@
+namespace weldaVo.Work.Tools {
+    /// <summary>
+    /// A folder, wrapped by WorkDirectoryInfo.
+    /// </summary>
+    public interface IWorkDirectoryInfo {
+    }
+}

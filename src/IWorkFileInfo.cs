@@ -1,0 +1,11 @@
+using System;
+
+namespace weldaVo.Work.Tools {
+    /// <summary>
+    /// A file, wrapped by WorkFileInfo.
+    /// </summary>
+    public interface IWorkFileInfo {
+        long Length { get; }
+        DateTime LastWriteTime { get; set; }
+    }
+}
