@@ -266,7 +266,9 @@ namespace weldaVo.Work.Tools
         return false;
       }
 
-      return remoteInfo.LastModifiedTimeObject == localInfo.LastModifiedTimeObject;
+      // Compared at the millisecond precision that the kept server info has: a file time read from
+      // the file system carries 100 ns ticks, which the stored text drops.
+      return remoteInfo.LastModifiedTime == localInfo.LastModifiedTime;
     }
 
     private int NetworkDownload(string uri, string fileName, string localFilePath)
