@@ -34,12 +34,12 @@ namespace weldaVo.Work.Tools
 
         private IWorkProcess StartInstallerProcess(string prodId, string commandLineParameters, bool isPatchInstall, string installPackageFilePath)
         {
-            // Builds arguments such as "PARAMS REBOOT=ReallySuppress /l*v "log\"/i "pkg"", with
+            // Builds arguments such as "PARAMS REBOOT=ReallySuppress /l*v "log" /i "pkg"", with
             // the extra reinstall properties appended only for a patch install.
             var args = new StringBuilder(commandLineParameters)
                 .Append(" REBOOT=ReallySuppress /l*v \"")
                 .Append(GetLogFilePath(prodId))
-                .Append("\\\"")
+                .Append("\" ")
                 .Append("/i \"")
                 .Append(installPackageFilePath)
                 .Append("\"")

@@ -24,6 +24,8 @@ mkdir -p "$data/AgentServices/Configs" "$data/AgentServices/Updates/weldaVoUpdat
 # programs of the product family
 install -m 755 "$here/weldaVoUpdaterVerify.sh" "$data/Installer/weldaVoUpdaterVerify.exe"
 install -m 755 "$here/weldaVoFinalizer.sh" "$bits/AgentServices/weldaVoFinalizer.exe"
+install -m 755 "$here/weldaVoStayExec.sh" "$bits/AgentServices/weldaVoStayExec.exe"
+install -m 755 "$here/msiexec.sh" /usr/local/bin/msiexec.exe
 
 # the Work agent's iwa protocol handler (HKCR\iwa, "URL Protocol")
 mkdir -p /etc/mono/registry/ClassesRoot/iwa

@@ -5,11 +5,13 @@ using Xunit;
 
 namespace weldaVo.Work.Tools.Tests
 {
-    public class CheckRulesTests
+    public class CheckRulesTests : IDisposable
     {
         private const string Wdw = "weldaVo Work Desktop for Windows x64";
 
         public CheckRulesTests() => Host.Reset();
+
+        public void Dispose() => Host.Reset();
 
         [Fact]
         public void UpdateIniProductLinesAreValidatedOneByOne()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace weldaVo.Work.Tools.Tests
 {
-    public class CheckTests
+    public class CheckTests : IDisposable
     {
         private const string UpgradeB = "{B0B0B0B0-0000-4000-8000-00000000000B}";
         private const string Channels = "{\"update_channels\":{\"channels\":[" +
@@ -14,6 +14,8 @@ namespace weldaVo.Work.Tools.Tests
             "{\"id\":\"beta\",\"description\":\"Beta\",\"what_is_new\":\"\"}],\"prerequisites\":[]}}";
 
         public CheckTests() => Host.Reset();
+
+        public void Dispose() => Host.Reset();
 
         /// <summary>Both products installed, so that no bootstrap follows the check.</summary>
         private static void Installed()
@@ -66,9 +68,7 @@ namespace weldaVo.Work.Tools.Tests
 
                 Assert.Matches(@"^/iwa iwa://autoupdate/response/update_available\?file=%2Fusr%2Fshare%2FweldaVo%2FAgentServices%2FConfigs%2Fupdateinfo.json /usersessionid 3\n$",
                     File.ReadAllText(Host.FinalizerRecord));
-                for (var i = 0; i < 50 && !File.Exists(cleanupRecord); i++)
-                    System.Threading.Thread.Sleep(100);
-                Assert.Equal("/cleanup\n", File.ReadAllText(cleanupRecord));
+                Assert.Equal("/cleanup\n", Host.WaitForText(cleanupRecord, "/cleanup"));
             }
         }
 

@@ -22,6 +22,7 @@ namespace weldaVo.Work.Tools.Tests
         public const string UpdaterDownloads = Updates + "/weldaVoUpdater";
         public const string MsiRegister = "/var/lib/msi-standin";
         public const string FinalizerRecord = "/weldaVo/AgentServices/weldaVoFinalizer.log";
+        public const string StayExecRecord = "/weldaVo/AgentServices/weldaVoStayExec.log";
         public const string AutoUpdateKey = @"Software\weldaVo\AgentServices\AutoUpdate";
         public const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
 
@@ -43,6 +44,9 @@ namespace weldaVo.Work.Tools.Tests
             foreach (var folder in Directory.GetDirectories(Updates).Where(d => !d.EndsWith("weldaVoUpdater")))
                 Directory.Delete(folder, true);
             File.Delete(FinalizerRecord);
+            File.Delete(StayExecRecord);
+            foreach (var folder in Directory.GetDirectories("/weldaVo").Where(d => d != "/weldaVo/AgentServices" && d != "/weldaVo/Installer"))
+                Directory.Delete(folder, true);
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\weldaVo", false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\weldaVo", false);
             Registry.LocalMachine.DeleteSubKeyTree(UninstallKey, false);
@@ -54,15 +58,16 @@ namespace weldaVo.Work.Tools.Tests
         public static void SetOption(string name, string value) =>
             Registry.LocalMachine.CreateSubKey(AutoUpdateKey).SetValue(name, value);
 
-        public static void RegisterSxs(string name, string version, string cleanupString = "")
+        public static void RegisterSxs(string name, string version, string cleanupString = "", string uninstallString = null, string repairString = "")
         {
             using (var key = Registry.LocalMachine.CreateSubKey(UninstallKey + "\\" + name))
             {
                 key.SetValue("DisplayName", name);
                 key.SetValue("DisplayVersion", version);
                 key.SetValue("SxsInstalled", "1");
-                key.SetValue("UninstallString", "\"/weldaVo/" + name + "/uninstall.exe\" /quiet");
+                key.SetValue("UninstallString", uninstallString ?? "\"/weldaVo/" + name + "/uninstall.exe\" /quiet");
                 key.SetValue("CleanupString", cleanupString);
+                key.SetValue("SxsRepairString", repairString);
             }
         }
 
@@ -84,6 +89,14 @@ namespace weldaVo.Work.Tools.Tests
                 .Select(f => { using (var s = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) return s.ReadToEnd(); }));
             var at = text.LastIndexOf(marker);
             return at < 0 ? "" : text.Substring(at);
+        }
+
+        /// <summary>The text of a file that a process started without waiting writes, once it holds the given text.</summary>
+        public static string WaitForText(string path, string text)
+        {
+            for (var i = 0; i < 100 && !(File.Exists(path) && File.ReadAllText(path).Contains(text)); i++)
+                System.Threading.Thread.Sleep(100);
+            return File.Exists(path) ? File.ReadAllText(path) : "";
         }
 
         public static string Md5(string path) => SignatureHandler.GetChecksum(path);
