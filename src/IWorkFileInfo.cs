@@ -6,6 +6,6 @@ namespace weldaVo.Work.Tools {
     /// </summary>
     public interface IWorkFileInfo {
         long Length { get; }
-        DateTime LastWriteTime { get; set; }
+        DateTime LastWriteTime { get; }
     }
 }
