@@ -7,7 +7,7 @@ namespace weldaVo.Work.Tools.Tests
 {
     public class CheckRulesTests : IDisposable
     {
-        private const string Wdw = "weldaVo Work Desktop for Windows x64";
+        private const string Wdw = Host.WorkDesktop;
 
         public CheckRulesTests() => Host.Reset();
 

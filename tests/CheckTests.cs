@@ -18,9 +18,9 @@ namespace weldaVo.Work.Tools.Tests
         public void Dispose() => Host.Reset();
 
         /// <summary>Both products installed, so that no bootstrap follows the check.</summary>
-        private static void Installed()
+        private static void Installed(string cleanupString = "")
         {
-            Host.RegisterSxs("Product A", "1.0.0.0");
+            Host.RegisterSxs("Product A", "1.0.0.0", cleanupString);
             Host.RegisterMsi("Product B", "2.0.0.0", UpgradeB);
         }
 
@@ -40,8 +40,7 @@ namespace weldaVo.Work.Tools.Tests
                 var cleanupTool = Path.Combine(server.Folder, "cleanup.sh");
                 File.WriteAllText(cleanupTool, $"#!/bin/sh\necho \"$@\" > {cleanupRecord}\n");
                 Host.Exec("chmod", "+x " + cleanupTool);
-                Host.RegisterSxs("Product A", "1.0.0.0", $"\"{cleanupTool}\" /cleanup");
-                Host.RegisterMsi("Product B", "2.0.0.0", UpgradeB);
+                Installed($"\"{cleanupTool}\" /cleanup");
                 var ini = server.WriteIni(Products(server, server.Put("ProductA.exe", "a"), server.Put("ProductB.exe", "b")));
                 server.WriteUpdateInfo(Channels);
                 Host.SetOption("Auto Download Update", "0");

@@ -25,6 +25,7 @@ namespace weldaVo.Work.Tools.Tests
         public const string StayExecRecord = "/weldaVo/AgentServices/weldaVoStayExec.log";
         public const string AutoUpdateKey = @"Software\weldaVo\AgentServices\AutoUpdate";
         public const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
+        public const string WorkDesktop = "weldaVo Work Desktop for Windows x64";
 
         public static List<string> MessageBoxes { get; } = new List<string>();
 
@@ -71,12 +72,15 @@ namespace weldaVo.Work.Tools.Tests
             }
         }
 
+        /// <summary>A product's properties as the msi stand-in's register and its stand-in .msi hold them.</summary>
+        public static string MsiProperties(string productCode, string name, string version, string upgradeCode) =>
+            $"[Product]\nProductCode={productCode}\nUpgradeCode={upgradeCode}\nInstalledProductName={name}\n" +
+            $"VersionString={version}\nPublisher=weldaVo LLC\nInstallLocation=\n";
+
         public static void RegisterMsi(string name, string version, string upgradeCode)
         {
             var productCode = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
-            File.WriteAllText(Path.Combine(MsiRegister, productCode + ".ini"),
-                $"[Product]\nProductCode={productCode}\nUpgradeCode={upgradeCode}\nInstalledProductName={name}\n" +
-                $"VersionString={version}\nPublisher=weldaVo LLC\nInstallLocation=\n");
+            File.WriteAllText(Path.Combine(MsiRegister, productCode + ".ini"), MsiProperties(productCode, name, version, upgradeCode));
         }
 
         public static LocalUpdateInfoChannels ReadUpdateInfo() =>
@@ -170,7 +174,6 @@ namespace weldaVo.Work.Tools.Tests
         {
             var ini = $"[general]\nserver={Address}\ntype={Type}\ndefault={defaultChannel}\n\n{channels}";
             File.WriteAllText(Path.Combine(Folder, "update.ini"), ini);
-            File.WriteAllText(Path.Combine(Folder, "sign.txt"), "");
             Host.Exec("sh", $"-c \"openssl dgst -sha256 -sign {KeyFolder.Value}/key.pem {Folder}/update.ini | base64 > {Folder}/sign.txt\"");
             if (local)
                 File.WriteAllText(Path.Combine(Host.Configs, "update.ini"), ini);

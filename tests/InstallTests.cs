@@ -11,7 +11,6 @@ namespace weldaVo.Work.Tools.Tests
         private const string UpgradeM = "{A0000000-0000-4000-8000-00000000000D}";
         private const string UpgradeI = "{A0000000-0000-4000-8000-00000000000C}";
         private const string UpgradeE = "{A0000000-0000-4000-8000-00000000000E}";
-        private const string Wdw = "weldaVo Work Desktop for Windows x64";
         private const string Channels = "{\"update_channels\":{\"channels\":[{\"id\":\"stable\",\"description\":\"Stable\",\"what_is_new\":\"\"}]}}";
 
         public InstallTests() => Host.Reset();
@@ -31,8 +30,7 @@ namespace weldaVo.Work.Tools.Tests
             var fileName = name + (type == "msi" ? ".msi" : ".exe");
             var path = Path.Combine(server.Folder, fileName);
             if (type == "msi")
-                File.WriteAllText(path, $"[Product]\nProductCode={{{Guid.NewGuid()}}}\nUpgradeCode={upgradeCode}\n" +
-                    $"InstalledProductName={name}\nVersionString={version}\nPublisher=weldaVo LLC\nInstallLocation=\n");
+                File.WriteAllText(path, Host.MsiProperties($"{{{Guid.NewGuid()}}}", name, version, upgradeCode));
             else
                 File.Copy(Setup, path);
             if (zip || type == "isexe")
@@ -161,8 +159,8 @@ namespace weldaVo.Work.Tools.Tests
         /// <summary>update.ini's line for an installed, up to date Work Desktop of 10.9 or later.</summary>
         private static string WorkDesktop(UpdateServer server)
         {
-            Host.RegisterSxs(Wdw, "109.2.0.0");
-            return $"{Wdw}={server.Url};wdw.exe;109.2.0.0;;;norollback;sxs;;;00\n";
+            Host.RegisterSxs(Host.WorkDesktop, "109.2.0.0");
+            return $"{Host.WorkDesktop}={server.Url};wdw.exe;109.2.0.0;;;norollback;sxs;;;00\n";
         }
 
         [Fact]
