@@ -66,7 +66,7 @@ namespace weldaVo.Work.Tools.Tests
                 Assert.Equal(type, WOptionsSettings.LastKnownGoodServerType);
 
                 Assert.Matches(@"^/iwa iwa://autoupdate/response/update_available\?file=%2Fusr%2Fshare%2FweldaVo%2FAgentServices%2FConfigs%2Fupdateinfo.json /usersessionid 3\n$",
-                    File.ReadAllText(Host.FinalizerRecord));
+                    Host.WaitForText(Host.FinalizerRecord, "/update_available?"));
                 Assert.Equal("/cleanup\n", Host.WaitForText(cleanupRecord, "/cleanup"));
             }
         }

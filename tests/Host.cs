@@ -103,6 +103,8 @@ namespace weldaVo.Work.Tools.Tests
             return File.Exists(path) ? File.ReadAllText(path) : "";
         }
 
+        public static string[] WaitForLines(string path, string text) => WaitForText(path, text).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+
         public static string Md5(string path) => SignatureHandler.GetChecksum(path);
 
         public static void Exec(string file, string args)

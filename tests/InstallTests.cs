@@ -65,8 +65,8 @@ namespace weldaVo.Work.Tools.Tests
 
                 Assert.All(Products(), p => Assert.True(p.Installed && p.Updated && p.UpdateToDate && p.InstalledVersion == "1.0.0.0", p.Id));
                 Assert.Equal(new[] { "installing_update", "update_installed" },
-                    File.ReadAllLines(Host.FinalizerRecord).Select(l => l.Split(' ')[1].Split('?')[0].Split('/').Last()));
-                Assert.Single(File.ReadAllLines(Host.StayExecRecord));
+                    Host.WaitForLines(Host.FinalizerRecord, "/update_installed?").Select(l => l.Split(' ')[1].Split('?')[0].Split('/').Last()));
+                Assert.Single(Host.WaitForLines(Host.StayExecRecord, "started"));
                 Assert.Empty(Host.MessageBoxes);
                 // the zipped isexe package was unpacked into {upgrade code}-{bitness} and removed
                 Assert.True(File.Exists(Path.Combine(Host.Updates, UpgradeI + "-", "setup.exe")));
@@ -182,7 +182,7 @@ namespace weldaVo.Work.Tools.Tests
                 Assert.False(e.Updated || e.UpdateToDate);
                 Assert.True(File.Exists(Path.Combine(Host.Updates, "ProductE.exe")));
                 Assert.False(Directory.Exists("/weldaVo/ProductE"));
-                Assert.Contains("/unattended_update_installed?", File.ReadAllLines(Host.FinalizerRecord).Last());
+                Assert.Contains("/unattended_update_installed?", Host.WaitForLines(Host.FinalizerRecord, "/unattended_update_installed?").Last());
             }
         }
 
