@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -94,7 +95,9 @@ namespace weldaVo.Work.Tools
                     Log.Debug($"Valid To: {publisher2.GetExpirationDateString()}");
                     Log.Debug($"Issued By: {publisher2.Issuer}");
 
-                    isValid = Regex.IsMatch(publisher2.SubjectName.Name, @"(CN=weldaVo LLC).*(O=weldaVo LLC)");
+                    // The chain names the signer; WinVerifyTrust tells that the file's contents
+                    // are still those that were signed.
+                    isValid = IsSignatureIntact(localFile) && Regex.IsMatch(publisher2.SubjectName.Name, @"(CN=weldaVo LLC).*(O=weldaVo LLC)");
                 }
             }
             catch (Exception exception)
@@ -105,6 +108,33 @@ namespace weldaVo.Work.Tools
             Log.Debug($"verify result: {isValid}");
 
             return isValid;
+        }
+
+        /// <summary>
+        /// Verifies the file's Authenticode signature against the file's contents; revocation is
+        /// left to the chain above.
+        /// </summary>
+        private static bool IsSignatureIntact(string localFile)
+        {
+            var fileInfo = new NativeMethods.WinTrustFileInfo { cbStruct = Marshal.SizeOf(typeof(NativeMethods.WinTrustFileInfo)), pcwszFilePath = localFile };
+            var trustData = new NativeMethods.WinTrustData
+            {
+                cbStruct = Marshal.SizeOf(typeof(NativeMethods.WinTrustData)),
+                dwUIChoice = 2,     // WTD_UI_NONE
+                dwUnionChoice = 1,  // WTD_CHOICE_FILE
+                pFile = Marshal.AllocHGlobal(fileInfo.cbStruct)
+            };
+
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, trustData.pFile, false);
+                return NativeMethods.WinVerifyTrust(IntPtr.Zero, NativeMethods.WINTRUST_ACTION_GENERIC_VERIFY_V2, ref trustData) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(trustData.pFile, typeof(NativeMethods.WinTrustFileInfo));
+                Marshal.FreeHGlobal(trustData.pFile);
+            }
         }
 
         /// <summary>

@@ -107,9 +107,11 @@ namespace weldaVo.Work.Tools
       if (!StaticMethods.DuplicateTokenEx.Invoke(handleToken, tokenAccessValue, ref securityAttributes, 2, 1, out userTokenDup))
       {
         var win32ErrorCode = GetLastWin32Error();
+        NativeMethods.CloseHandle(handleToken);
         Log.Error(string.Format(DUPLICATE_TOKEN_FAILED, win32ErrorCode));
         return 0;
       }
+      NativeMethods.CloseHandle(handleToken);
 
       // startup information
       NativeMethods.Startupinfo startupInfo = new NativeMethods.Startupinfo();
@@ -138,18 +140,22 @@ namespace weldaVo.Work.Tools
         }
         result = StaticMethods.CreateProcessAsUser.Invoke(userTokenDup, null,
             commandLine, ref securityAttributes, ref securityAttributes, false, processFlags, environmentBlock, null, ref startupInfo, out processInfo);
+        NativeMethods.DestroyEnvironmentBlock(environmentBlock);
       }
 
       if (result)
       {
         processId = processInfo.dwProcessId;
         Log.Info(string.Format(PROCESS_CREATED, commandLine, processId));
+        NativeMethods.CloseHandle(processInfo.hProcess);
+        NativeMethods.CloseHandle(processInfo.hThread);
       }
       else
       {
         var win32ErrorCode = GetLastWin32Error();
         Log.Error(string.Format(CREATE_PROCESS_FAILED, commandLine, win32ErrorCode));
       }
+      NativeMethods.CloseHandle(userTokenDup);
       if (result)
       {
         return processId;
