@@ -18,7 +18,7 @@ namespace weldaVo.Work.Tools
         public string ToJsonString()
         {
             // This JSON is hand-built with tab indentation and is not the DataContract output.
-            // Values are written raw, so quotes or backslashes inside strings are not escaped.
+            // String values are escaped by the DataContract serializer.
             return new StringBuilder()
                 .AppendLine("{")
                 .Append('\t', 1).AppendLine("\"update_channels\": {")
@@ -93,7 +93,7 @@ namespace weldaVo.Work.Tools
             stringBuilder
                 .Append('\t', indentLevel).AppendLine("],")
                 .Append('\t', indentLevel).Append("\"disable_channel_selection\": ").AppendLine(this.DisableChannelSelection.ToLowerString() + ",")
-                .Append('\t', indentLevel).Append("\"selected_channel\": ").AppendLine("\"" + this.SelectedChannel + "\"");
+                .Append('\t', indentLevel).Append("\"selected_channel\": ").AppendLine(WRestJsonConvert.ToJsonString(this.SelectedChannel ?? string.Empty));
 
             return stringBuilder.ToString();
         }
@@ -163,8 +163,8 @@ namespace weldaVo.Work.Tools
             var stringBuilder = new StringBuilder();
 
             stringBuilder
-                .Append('\t', indentLevel).Append("\"description\": ").AppendLine("\"" + this.Description + "\",")
-                .Append('\t', indentLevel).Append("\"id\": ").AppendLine("\"" + this.Id + "\",")
+                .Append('\t', indentLevel).Append("\"description\": ").AppendLine(WRestJsonConvert.ToJsonString(this.Description ?? string.Empty) + ",")
+                .Append('\t', indentLevel).Append("\"id\": ").AppendLine(WRestJsonConvert.ToJsonString(this.Id ?? string.Empty) + ",")
                 .Append('\t', indentLevel).AppendLine("\"products\": [");
 
             if (this.Products?.Any() == true)
@@ -194,7 +194,7 @@ namespace weldaVo.Work.Tools
             // still follow it.
             stringBuilder
                 .Append('\t', indentLevel).AppendLine("]," )
-                .Append('\t', indentLevel).Append("\"what_is_new\": ").Append("\"" + this.WhatIsNew + "\"");
+                .Append('\t', indentLevel).Append("\"what_is_new\": ").Append(WRestJsonConvert.ToJsonString(this.WhatIsNew ?? string.Empty));
 
             // The due date key is written only when serializing the object yields a non-empty
             // string, which matches the EmitDefaultValue behaviour of the contract.
@@ -313,8 +313,8 @@ namespace weldaVo.Work.Tools
             // Written from the objects, not the strings, so a null version is written as an empty
             // "".
             return new StringBuilder()
-                   .Append('\t', indentLevel).Append("\"description\": ").AppendLine("\"" + this.Description + "\",")
-                   .Append('\t', indentLevel).Append("\"id\": ").AppendLine("\"" + this.Id + "\",")
+                   .Append('\t', indentLevel).Append("\"description\": ").AppendLine(WRestJsonConvert.ToJsonString(this.Description ?? string.Empty) + ",")
+                   .Append('\t', indentLevel).Append("\"id\": ").AppendLine(WRestJsonConvert.ToJsonString(this.Id ?? string.Empty) + ",")
                    .Append('\t', indentLevel).Append("\"installed\": ").AppendLine(this.Installed.ToLowerString() + ",")
                    .Append('\t', indentLevel).Append("\"up_to_date\": ").AppendLine(this.UpdateToDate.ToLowerString() + ",")
                    .Append('\t', indentLevel).Append("\"updated\": ").AppendLine(this.Updated.ToLowerString() + ",")

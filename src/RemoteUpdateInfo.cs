@@ -83,8 +83,8 @@ namespace weldaVo.Work.Tools
         /// <returns></returns>
         public DateTime? ToDateTime()
         {
-            // Year 0 passes this check, but DateTime.DaysInMonth throws for years below 1.
-            if (!this.Year.HasValue || this.Year < 0)
+            // DateTime.DaysInMonth throws for years below 1.
+            if (!this.Year.HasValue || this.Year < 1)
             {
                 Log.Warn("ignore update due date, reason: missing or invalid year value");
                 return null;
@@ -109,11 +109,10 @@ namespace weldaVo.Work.Tools
             }
 
             var dueDay = (int)this.Day;
-            // An overlong day is clamped to one day before the month's end: day 31 in April (30
-            // days) gives 30 - 1 = 29.
+            // An overlong day is clamped to the month's last day: day 31 in April gives 30.
             if (dueDay > DateTime.DaysInMonth(dueYear, dueMonth))
             {
-                dueDay = DateTime.DaysInMonth(dueYear, dueMonth) - 1;
+                dueDay = DateTime.DaysInMonth(dueYear, dueMonth);
             }
 
             // A missing or out-of-range hour becomes 23 and a missing or out-of-range minute

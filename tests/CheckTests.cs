@@ -10,8 +10,8 @@ namespace weldaVo.Work.Tools.Tests
     {
         private const string UpgradeB = "{B0B0B0B0-0000-4000-8000-00000000000B}";
         private const string Channels = "{\"update_channels\":{\"channels\":[" +
-            "{\"id\":\"stable\",\"description\":\"Stable\",\"what_is_new\":\"\"}," +
-            "{\"id\":\"beta\",\"description\":\"Beta\",\"what_is_new\":\"\"}],\"prerequisites\":[]}}";
+            "{\"id\":\"stable\",\"description\":\"Stable\",\"what_is_new\":\"Fixes \\\"x\\\" in C:\\\\temp\\nnext\"}," +
+            "{\"id\":\"beta\",\"description\":\"Beta\",\"what_is_new\":\"\",\"utc_update_due_date\":{\"year\":0,\"month\":1,\"day\":1}}],\"prerequisites\":[]}}";
 
         public CheckTests() => Host.Reset();
 
@@ -49,6 +49,9 @@ namespace weldaVo.Work.Tools.Tests
 
                 var info = Host.ReadUpdateInfo();
                 Assert.Equal("stable", info.SelectedChannel);
+                Assert.Equal("Fixes \"x\" in C:\\temp\nnext", info.Channels.Single(c => c.Id == "stable").WhatIsNew);
+                // a due date in year 0 is no due date
+                Assert.Null(info.Channels.Single(c => c.Id == "beta").UtcUpdateDueDateObject);
                 var products = info.Channels.Single(c => c.Id == "stable").Products;
                 var a = products.Single(p => p.Id == "Product A");
                 Assert.True(a.Installed);
