@@ -279,7 +279,7 @@ namespace weldaVo.Work.Tools {
             /// gives 16.0. Returns null when the value is missing or does not end in digits.
             /// </summary>
             public static Version GetOfficeVersion() {
-                Match verNum = Regex.Match(GetStringValue(KEY_WORD_APPLICATION_CURRENT_VERSION, ""), @"Word\.Application\.(?<ver>\d+)$", RegexOptions.IgnoreCase);
+                Match verNum = Regex.Match(GetStringValue(KEY_WORD_APPLICATION_CURRENT_VERSION, "", string.Empty), @"Word\.Application\.(?<ver>\d+)$", RegexOptions.IgnoreCase);
                 if (!verNum.Success) {
                     return null;
                 }

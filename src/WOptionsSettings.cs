@@ -225,9 +225,7 @@ namespace weldaVo.Work.Tools
             get
             {
                 var path = "Software\\weldaVo\\AgentServices\\AutoUpdate";
-                // This reads the same key as UseDefaultCredentialsForAuthenticatedProxy, with the
-                // same default of "1".
-                var key = "UseDefaultCredentialsForAuthenticatedProxy";
+                var key = "Allow Silent Repair";
                 return RegHandler.LocalMachine.GetStringValue(path, key, "1").ToBoolean(out var allowSilentRepair) && allowSilentRepair;
             }
         }

@@ -51,6 +51,7 @@ namespace weldaVo.Work.Tools.Tests
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\weldaVo", false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\weldaVo", false);
             Registry.LocalMachine.DeleteSubKeyTree(UninstallKey, false);
+            Registry.ClassesRoot.DeleteSubKeyTree("Word.Application", false);
         }
 
         /// <summary>Runs evdaRio as Program.Main does, past its single-instance mutex.</summary>

@@ -198,6 +198,8 @@ namespace weldaVo.Work.Tools.Tests
                     Package(server, "ProductS", "sxs", "1.0.0.0", extra: " EXITCODE=1603", unattended: true));
                 server.WriteUpdateInfo(Channels);
                 const string install = "TYPE=sxs NAME=ProductS VERSION=1.0.0.0 UPGRADECODE= EXITCODE=1603";
+                // silent repair has a setting of its own, not the proxy credentials one
+                Host.SetOption("UseDefaultCredentialsForAuthenticatedProxy", "0");
 
                 Assert.Equal(0, Host.Run("check_for_update", "/role", "dev"));
                 Assert.Equal(new[] { install, "/repair EXITCODE=1" }, File.ReadAllLines("/weldaVo/ProductS/setup.log"));
@@ -213,6 +215,8 @@ namespace weldaVo.Work.Tools.Tests
         {
             using (var server = new UpdateServer())
             {
+                // without Word's CurVer there is no Office version
+                Assert.Null(RegHandler.ClassesRoot.GetOfficeVersion());
                 Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@"Word.Application\CurVer").SetValue("", "Word.Application.16");
                 Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Office\16.0\Outlook").SetValue("Bitness", "x64");
                 server.WriteIni("[stable]\n" +
