@@ -68,7 +68,7 @@ namespace weldaVo.Work.Tools
             // that is not up to date.
             if (channel.UtcUpdateDueDateObject != null && channel.UtcUpdateDueDateObject.Value < DateTime.UtcNow)
             {
-                Log.Info(string.Format("update overdue in channel '{0}', due date: {1:yyyy-MM-dd hh:mm}"
+                Log.Info(string.Format("update overdue in channel '{0}', due date: {1:yyyy-MM-dd HH:mm}"
                     , channel.Id, channel.UtcUpdateDueDateObject.Value));
 
                 // verify update overdue

@@ -677,9 +677,8 @@ namespace weldaVo.Work.Tools
             try
             {
                 var sb = new StringBuilder();
-                // The inner Format yields the literal "[{0}]", which AppendFormat then fills with
-                // the thread id, e.g. "[12]".
-                sb.AppendFormat(string.Format("[{0}]", 0), Thread.CurrentThread.ManagedThreadId);
+                // The thread id, e.g. "[12]".
+                sb.AppendFormat("[{0}]", Thread.CurrentThread.ManagedThreadId);
                 switch (exType)
                 {
                     case ExceptionType.Debug:
@@ -740,7 +739,7 @@ namespace weldaVo.Work.Tools
                 };
 
                 String [] files = WorkDirectory.GetFiles(WEnvironment.GetFolderPath(WEnvironment.SpecialFolder.Logs), "*.log")
-                                                .Where(f => !string.IsNullOrEmpty(prefixes.FirstOrDefault(p => f.StartsWith(p, StringComparison.OrdinalIgnoreCase))))
+                                                .Where(f => !string.IsNullOrEmpty(prefixes.FirstOrDefault(p => Path.GetFileName(f).StartsWith(p, StringComparison.OrdinalIgnoreCase))))
                                                 .ToArray();
                 DateTime sd = DateTime.Now;
                 foreach (String f in files)
@@ -781,9 +780,7 @@ namespace weldaVo.Work.Tools
             Trace.WriteLine(message);
             lock (_lock)
             {
-                // "hh" is the 12-hour clock with no AM/PM marker, so 01:00 and 13:00 print the
-                // same.
-                Logger.WriteLine(string.Format("{0:yyyy-MM-dd hh:mm:ss,fff} {1}", DateTime.Now, message));
+                Logger.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss,fff} {1}", DateTime.Now, message));
             }
         }
 

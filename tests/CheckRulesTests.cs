@@ -47,6 +47,20 @@ namespace weldaVo.Work.Tools.Tests
             Assert.Contains("ignored 'GOOD' in section 'stable', reason: duplicated entry", log);
         }
 
+        [Fact]
+        public void LogFilesOlderThan30DaysArePurgedWhenTheLogStarts()
+        {
+            var oldLog = Path.Combine(Host.Data, "Logs", System.Diagnostics.Process.GetCurrentProcess().ProcessName + ".0.weldaVo.Work.2020-01-01.log");
+            Directory.CreateDirectory(Path.GetDirectoryName(oldLog));
+            File.WriteAllText(oldLog, "");
+            File.SetLastWriteTime(oldLog, DateTime.Now.AddDays(-31));
+
+            Assert.True(Log.Activate());
+            Log.Deactivate();
+
+            Assert.False(File.Exists(oldLog));
+        }
+
         /// <summary>A check agent over update.ini and updateinfo.json as a check left them in Configs.</summary>
         private class Agent : WCheckUpdateAgent
         {
