@@ -43,7 +43,7 @@ namespace weldaVo.Work.Tools {
 
 		protected void PostDownloadProcess() {
 			Array.Sort(Configure.Channels, (x, y) => x.DisplayOrder.CompareTo(y.DisplayOrder));
-			Array.ForEach(Configure.Channels, c => Array.Sort(c.Products, (x, y) => x.InstallOrder.CompareTo(y.InstallOrder)));
+			Array.ForEach(Configure.Channels, c => Array.Sort(c.Products ?? Array.Empty<AutoUpdateResponseProduct>(), (x, y) => x.InstallOrder.CompareTo(y.InstallOrder)));
 
 			if (true == Configure.GraduatedRollouts?.Any())
 				Array.ForEach(Configure.Channels, channel => ApplyGraduatedRollouts(channel, Configure.GraduatedRollouts));
@@ -153,7 +153,7 @@ namespace weldaVo.Work.Tools {
 		/// <param name="channel"></param>
 		/// <param name="graduatedRollouts"></param>
 		protected static void ApplyGraduatedRollouts(AutoUpdateResponseChannel channel, AutoUpdateResponseGraduatedRollout[] graduatedRollouts) {
-			Array.ForEach(channel.Products, prod => ApplyGraduatedRollouts(channel, prod, graduatedRollouts));
+			Array.ForEach(channel.Products ?? Array.Empty<AutoUpdateResponseProduct>(), prod => ApplyGraduatedRollouts(channel, prod, graduatedRollouts));
 		}
 
 		/// <param name="channel"></param>

@@ -28,6 +28,7 @@ namespace weldaVo.Work.Tools {
 		public AutoUpdateConfigure(IAutoUpdateIni ini, IAutoUpdateInfo info) {
 			UpdateIni = ini ?? throw new ArgumentNullException("ini");
 			UpdateInfo = info ?? throw new ArgumentNullException("info");
+			Backend = AutoUpdateBackend.CreateInstance();
 		}
 
 		public bool BackendEnabled {

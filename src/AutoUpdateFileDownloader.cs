@@ -79,20 +79,22 @@ namespace weldaVo.Work.Tools
 
         Log.Debug("stop download monitor");
 
-        // Waits at most 10 seconds for the monitor thread to exit before disposing the signals.
+        // Waits at most 10 seconds for the monitor thread to exit; the signals are disposed only
+        // once it has, as a monitor still running uses them.
         StopSignal.Set();
-        ExitSignal.WaitOne(10000);
-
-        try
+        if (ExitSignal.WaitOne(10000))
         {
-          StopSignal?.Dispose();
+          try
+          {
+            StopSignal?.Dispose();
+          }
+          catch { }
+          try
+          {
+            ExitSignal?.Dispose();
+          }
+          catch { }
         }
-        catch { }
-        try
-        {
-          ExitSignal?.Dispose();
-        }
-        catch { }
 
         StopSignal = null;
         ExitSignal = null;
@@ -116,8 +118,8 @@ namespace weldaVo.Work.Tools
           return;
         }
 
-        StopSignal = new AutoResetEvent(false);
-        ExitSignal = new AutoResetEvent(false);
+        var stopSignal = StopSignal = new AutoResetEvent(false);
+        var exitSignal = ExitSignal = new AutoResetEvent(false);
 
         WorkTask.Run_Async(() =>
         {
@@ -125,7 +127,7 @@ namespace weldaVo.Work.Tools
           {
             Log.Debug("start download monitor");
 
-            while (!StopSignal.WaitOne(DEFAULT_TICK_INTERVAL))
+            while (!stopSignal.WaitOne(DEFAULT_TICK_INTERVAL))
             {
               Log.Debug("fire InProgressTick event");
               InProgressTick?.Invoke(this, EventArgs.Empty);
@@ -141,7 +143,7 @@ namespace weldaVo.Work.Tools
           {
             // Always signals exit, even after an exception, so StopDownloadMonitor does not wait
             // out its full timeout.
-            ExitSignal.Set();
+            exitSignal.Set();
             Log.Debug("exit download monitor");
           }
         });

@@ -218,7 +218,8 @@ namespace weldaVo.Work.Tools
                 // that the cleanup finished.
                 IWorkProcess wp = WorkProcess.StartWithArguments(cleanupToolPath, cleanupArgs);
                 Log.Verbose($"process id: {wp?.Id}, session id: {wp?.SessionId}");
-                ret = (int)WErrorConstants.ERROR_SUCCESS;
+                if (wp != null)
+                    ret = (int)WErrorConstants.ERROR_SUCCESS;
             }
             catch (Exception ex)
             {

@@ -39,13 +39,13 @@ namespace weldaVo.Work.Tools
                         {
                             var streamName = currentfile + ':' + altStreamName;
 
+                            // The last write time is saved first so that it can be put back after
+                            // the stream delete and write, which would otherwise change it.
+                            var lastWriteUtc = System.IO.File.GetLastWriteTimeUtc(currentfile);
+
                             // Deleting first makes sure that no content from an earlier, longer
                             // stream remains.
                             NativeMethods.DeleteFile(streamName);
-
-                            // The last write time is saved now so that it can be put back after
-                            // the stream write, which would otherwise change it.
-                            var lastWriteUtc = System.IO.File.GetLastWriteTimeUtc(currentfile);
 
                             long fileTime = lastWriteUtc.ToFileTime();
 

@@ -193,13 +193,11 @@ namespace weldaVo.Work.Tools
 
     private bool IsProductSame(AutoUpdateProduct prod1, AutoUpdateProduct prod2)
     {
-      if (prod1 == null)
+      if (prod1 == null || prod2 == null)
       {
-        return prod2 == null;
+        return prod1 == prod2;
       }
 
-      // A non-null first product with a null second one throws here; in ShouldProceed that lands
-      // in the catch and the call is skipped.
       return prod1.Name.Equals(prod2.Name, StringComparison.OrdinalIgnoreCase) && prod1.VersionObject.Equals(prod2.VersionObject);
     }
 
