@@ -289,17 +289,17 @@ namespace weldaVo.Work.Tools
         WorkFile.Delete(localFilePath);
       }
 
-      string filePath2 = Path.Combine(uri, fileName);
-      WorkFile.Copy(filePath2, localFilePath, true);
+      string sourceFilePath = Path.Combine(uri, fileName);
+      WorkFile.Copy(sourceFilePath, localFilePath, true);
       if (!WorkFile.Exists(localFilePath))
       {
-        Log.Error($"failed to copy file '{filePath2}'");
+        Log.Error($"failed to copy file '{sourceFilePath}'");
         return 1;
       }
 
       // Network sources carry an empty checksum, so later checks for these files compare size and
       // time only.
-      PreserveServerFileInfo(localFilePath, GetNetworkFileInfo(filePath2));
+      PreserveServerFileInfo(localFilePath, GetNetworkFileInfo(sourceFilePath));
 
       return 0;
     }

@@ -504,8 +504,8 @@ namespace weldaVo.Work.Tools
 				{
 					// Product ids in apply_to must match exactly, including case, unlike channel
 					// ids.
-					var var = p.ApplyTo?.FirstOrDefault(s => s.Equals(productId, StringComparison.Ordinal));
-					if (false == string.IsNullOrEmpty(var))
+					var applied = p.ApplyTo?.FirstOrDefault(s => s.Equals(productId, StringComparison.Ordinal));
+					if (false == string.IsNullOrEmpty(applied))
 					{
 						list.Add(p);
 					}

@@ -667,18 +667,18 @@ namespace weldaVo.Work.Tools
                 return false;
             }
 
-            string onlineIniEnsureUpToDate = Path.Combine(WEnvironment.GetFolderPath(WEnvironment.SpecialFolder.UpdaterDownloads), INI_FILE_NAME);
+            string downloadedIniPath = Path.Combine(WEnvironment.GetFolderPath(WEnvironment.SpecialFolder.UpdaterDownloads), INI_FILE_NAME);
 
-            int downloadResult = AutoUpdateFileDownloader.CreateInstance().Download(UpdateServerUri, INI_FILE_NAME, onlineIniEnsureUpToDate);
+            int downloadResult = AutoUpdateFileDownloader.CreateInstance().Download(UpdateServerUri, INI_FILE_NAME, downloadedIniPath);
 
-            if (!WorkFile.Exists(onlineIniEnsureUpToDate))
+            if (!WorkFile.Exists(downloadedIniPath))
             {
                 Log.Error($"abort, reason: download failed, error code: {downloadResult}");
 
                 return false;
             }
 
-            if (!SignatureHandler.GetChecksum(onlineIniEnsureUpToDate).Equals(SignatureHandler.GetChecksum(IniFilePath), StringComparison.OrdinalIgnoreCase))
+            if (!SignatureHandler.GetChecksum(downloadedIniPath).Equals(SignatureHandler.GetChecksum(IniFilePath), StringComparison.OrdinalIgnoreCase))
             {
                 if (!VerifySignature(false))
                 {
@@ -687,7 +687,7 @@ namespace weldaVo.Work.Tools
                     return false;
                 }
 
-                WorkFile.Copy(onlineIniEnsureUpToDate, IniFilePath, true);
+                WorkFile.Copy(downloadedIniPath, IniFilePath, true);
 
                 return Load();
             }

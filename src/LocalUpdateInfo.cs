@@ -198,11 +198,11 @@ namespace weldaVo.Work.Tools
 
             // The due date key is written only when serializing the object yields a non-empty
             // string, which matches the EmitDefaultValue behaviour of the contract.
-            var simple = WRestJsonConvert.SerializeDateTime(this.UtcUpdateDueDateObject);
-            if (!string.IsNullOrEmpty(simple))
+            var dueDate = WRestJsonConvert.SerializeDateTime(this.UtcUpdateDueDateObject);
+            if (!string.IsNullOrEmpty(dueDate))
             {
                 stringBuilder.AppendLine(",")
-                             .Append('\t', indentLevel).Append("\"utc_update_due_date\": ").Append("\"" + simple + "\"");
+                             .Append('\t', indentLevel).Append("\"utc_update_due_date\": ").Append("\"" + dueDate + "\"");
             }
 
             // The closing newline is added here whichever branch ran, so the caller's closing

@@ -11,7 +11,7 @@ namespace weldaVo.Work.Tools
         /// <summary>
         /// The keyword of key hive 'HKEY_LOCAL_MACHINE'.
         /// </summary>
-        private const string KEY_HIVE_HEY_LOCAL_MACHINE = "HKEY_LOCAL_MACHINE";
+        private const string KEY_HIVE_HKEY_LOCAL_MACHINE = "HKEY_LOCAL_MACHINE";
 
         /// <summary>
         /// The keyword of key hive 'HKLM'.
@@ -68,20 +68,20 @@ namespace weldaVo.Work.Tools
 
             int returnCode = -10000;
 
-            IWorkProcess installerAgent = null;
+            IWorkProcess installerProcess = null;
 
             try
             {
-                installerAgent = AutoUpdateInstallerAgentFactory.Create(prerequisite.InstallerTypeObject)?.StartPrerequisteInstaller(prerequisite, installPackageFilePath);
+                installerProcess = AutoUpdateInstallerAgentFactory.Create(prerequisite.InstallerTypeObject)?.StartPrerequisteInstaller(prerequisite, installPackageFilePath);
 
-                if (installerAgent != null)
+                if (installerProcess != null)
                 {
-                    if (!installerAgent.HasExited)
+                    if (!installerProcess.HasExited)
                     {
-                        installerAgent.WaitForExit();
+                        installerProcess.WaitForExit();
                     }
 
-                    returnCode = installerAgent.ExitCode;
+                    returnCode = installerProcess.ExitCode;
 
                     if (returnCode == 0 || returnCode == 3010)
                     {
@@ -157,7 +157,7 @@ namespace weldaVo.Work.Tools
 
             string value = string.Empty;
 
-            if (keyHive.StartsWith(KEY_HIVE_HEY_LOCAL_MACHINE, StringComparison.OrdinalIgnoreCase) ||
+            if (keyHive.StartsWith(KEY_HIVE_HKEY_LOCAL_MACHINE, StringComparison.OrdinalIgnoreCase) ||
                 keyHive.StartsWith(KEY_HIVE_HKLM, StringComparison.OrdinalIgnoreCase))
             {
                 value = RegHandler.LocalMachine.GetStringValue(subKey, prerequisite.InstalledRegValueName);

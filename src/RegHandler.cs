@@ -206,8 +206,8 @@ namespace weldaVo.Work.Tools {
                     // Subkey names are read again here; the enumeration order is whatever the
                     // registry returns.
                     foreach (string subKey in queryKey.GetSubKeyNames()) {
-                        using (RegistryKey officeSubKey = queryKey.OpenSubKey(subKey, false)) {
-                            if (predicate.Invoke(officeSubKey)) {
+                        using (RegistryKey keyNode = queryKey.OpenSubKey(subKey, false)) {
+                            if (predicate.Invoke(keyNode)) {
                                 ret = keyPath.TrimEnd('\\') + "\\" + subKey;
                                 break;
                             }

@@ -177,8 +177,8 @@ namespace weldaVo.Work.Tools
                 throw new InvalidOperationException("no product in selected channel");
 
             // download when any product isn't up-to-date
-            var upToDateProd = prodsInChannel.FirstOrDefault(s => s.UpdateToDate == false);
-            return upToDateProd != null ? true : false;
+            var outdatedProd = prodsInChannel.FirstOrDefault(s => s.UpdateToDate == false);
+            return outdatedProd != null ? true : false;
         }
 
         /// <summary>

@@ -17,10 +17,10 @@ namespace weldaVo.Work.Tools
                 return;
             }
 
-            Int32 tokens = 0;
+            Int32 index = 0;
             while (true)
             {
-                if (!GetNextToken(args, ref tokens, out var ptoken))
+                if (!GetNextToken(args, ref index, out var ptoken))
                     break;
 
                 if (ptoken == "/debugger")
@@ -33,7 +33,7 @@ namespace weldaVo.Work.Tools
                 {
                     // /role takes the next non-empty token as its value, even if that token looks
                     // like another option.
-                    if (GetNextToken(args, ref tokens, out var nptoken))
+                    if (GetNextToken(args, ref index, out var nptoken))
                         UserRole = nptoken;
                     else
                         Log.Warn("missing value for option /role in command line arguments");

@@ -112,7 +112,7 @@ namespace weldaVo.Work.Tools
             this.InstallAndRepairFailed = false;
             // Starts true and turns false after the first successful install. The check below
             // therefore fails only when every install failed.
-            var anyUpdateInstalled = true;
+            var noUpdateInstalled = true;
             foreach (var param in installPackagesToInstall)
             {
                 var infoProd = param.Item1;
@@ -147,7 +147,7 @@ namespace weldaVo.Work.Tools
                     infoProd.InstalledVersionObject = infoProd.RolloutVersionObject;
                     infoProd.InstalledInstallerTypeObject = infoProd.RolloutInstallerTypeObject;
 
-                    anyUpdateInstalled = false;
+                    noUpdateInstalled = false;
                 }
                 else
                 {
@@ -158,7 +158,7 @@ namespace weldaVo.Work.Tools
             PostUpdatesInstall(anyErrorOccurred);
 
             // If some installs failed but at least one succeeded, the state is still persisted.
-            if (anyErrorOccurred && anyUpdateInstalled)
+            if (anyErrorOccurred && noUpdateInstalled)
             {
                 Log.Error("abort installing updates, reason: there is no update installed");
                 return false;
@@ -296,17 +296,17 @@ namespace weldaVo.Work.Tools
         {
             Log.Info(string.Format("rollback product '{0}', installed version: {1}, rollout version: {2}", infoProd.Id, infoProd.InstalledVersionObject, infoProd.RolloutVersionObject));
 
-            var usingCompatibleInstallerType = false;
+            var retryWithCompatibleInstaller = false;
 
-            var returnCode = agent.Uninstall(infoProd, iniProd, ref usingCompatibleInstallerType);
+            var returnCode = agent.Uninstall(infoProd, iniProd, ref retryWithCompatibleInstaller);
             // -10001 with the compatibility flag set retries the uninstall with a compatible
             // agent. If there is no such agent, the code stays -10001 and the rollback fails.
-            if (-10001 == returnCode && usingCompatibleInstallerType)
+            if (-10001 == returnCode && retryWithCompatibleInstaller)
             {
                 var compatibleAgent = AutoUpdateInstallerAgentFactory.CreateCompatible(iniProd.InstallerTypeObject);
                 if (compatibleAgent != null)
                 {
-                    returnCode = compatibleAgent.Uninstall(infoProd, iniProd, ref usingCompatibleInstallerType);
+                    returnCode = compatibleAgent.Uninstall(infoProd, iniProd, ref retryWithCompatibleInstaller);
                 }
             }
 

@@ -31,7 +31,7 @@ namespace weldaVo.Work.Tools
                 // The flag is true only when the stored text converts to a boolean and that
                 // boolean is true. With no value the default "1" applies, so debug logging is on
                 // unless it is set to a false value.
-                return RegHandler.LocalMachine.GetStringValue(path, key, "1").ToBoolean(out var isDefined) && isDefined;
+                return RegHandler.LocalMachine.GetStringValue(path, key, "1").ToBoolean(out var enabled) && enabled;
             }
         }
 
@@ -43,7 +43,7 @@ namespace weldaVo.Work.Tools
                 var key = "VerboseLog";
                 // The default is "0", so verbose logging stays off until the value is set to a
                 // true value.
-                return RegHandler.LocalMachine.GetStringValue(path, key, "0").ToBoolean(out var isDefined) && isDefined;
+                return RegHandler.LocalMachine.GetStringValue(path, key, "0").ToBoolean(out var enabled) && enabled;
             }
         }
 
@@ -53,7 +53,7 @@ namespace weldaVo.Work.Tools
             {
                 var path = "Software\\weldaVo\\AgentServices\\AutoUpdate";
                 var key = "Force to verify signature";
-                return RegHandler.LocalMachine.GetStringValue(path, key, "0").ToBoolean(out var isDefined) && isDefined;
+                return RegHandler.LocalMachine.GetStringValue(path, key, "0").ToBoolean(out var enabled) && enabled;
             }
         }
 
@@ -63,7 +63,7 @@ namespace weldaVo.Work.Tools
             {
                 var path = "Software\\weldaVo\\AgentServices\\AutoUpdate";
                 var key = "Pause on startup";
-                return RegHandler.LocalMachine.GetStringValue(path, key, "0").ToBoolean(out var isDefined) && isDefined;
+                return RegHandler.LocalMachine.GetStringValue(path, key, "0").ToBoolean(out var enabled) && enabled;
             }
         }
 
@@ -73,7 +73,7 @@ namespace weldaVo.Work.Tools
             {
                 var path = "Software\\weldaVo\\AgentServices\\AutoUpdate";
                 var key = "Pause before first unattended install";
-                return RegHandler.LocalMachine.GetStringValue(path, key, "0").ToBoolean(out var isDefined) && isDefined;
+                return RegHandler.LocalMachine.GetStringValue(path, key, "0").ToBoolean(out var enabled) && enabled;
             }
         }
 
@@ -83,7 +83,7 @@ namespace weldaVo.Work.Tools
             {
                 var path = "Software\\weldaVo\\AgentServices\\AutoUpdate";
                 var key = "Pause before first product download";
-                return RegHandler.LocalMachine.GetStringValue(path, key, "0").ToBoolean(out var isDefined) && isDefined;
+                return RegHandler.LocalMachine.GetStringValue(path, key, "0").ToBoolean(out var enabled) && enabled;
             }
         }
 
@@ -93,7 +93,7 @@ namespace weldaVo.Work.Tools
             {
                 var path = "Software\\weldaVo\\AgentServices\\AutoUpdate";
                 var key = "Route to Staging Slot";
-                return RegHandler.LocalMachine.GetStringValue(path, key, "0").ToBoolean(out var isDefined) && isDefined;
+                return RegHandler.LocalMachine.GetStringValue(path, key, "0").ToBoolean(out var enabled) && enabled;
             }
         }
 
@@ -134,7 +134,7 @@ namespace weldaVo.Work.Tools
                 return value switch
                 {
                     null or "" => true,
-                    _ => value.ToBoolean(out var valueSet) && valueSet == false ? false : true
+                    _ => value.ToBoolean(out var autoDownload) && autoDownload == false ? false : true
                 };
             }
         }

@@ -41,13 +41,13 @@ namespace weldaVo.Work.Tools
 				(response.StatusCode == HttpStatusCode.RequestTimeout) &&
 				(sw.ElapsedMilliseconds < DEFAULT_EXPIRE_TIME))
 			{
-				var temp = WRestJsonConvert.FromJsonString<AutoUpdateTimeSyncErrorResponse>(responseAsJson);
-				if (temp != null)
+				var timeSyncError = WRestJsonConvert.FromJsonString<AutoUpdateTimeSyncErrorResponse>(responseAsJson);
+				if (timeSyncError != null)
 				{
 					// The server's Expired value is folded into the next token's offset, and half
 					// the round-trip time is subtracted as an estimate of one-way latency.
 					// Example: 30000 + 5000 - 400/2 = 34800 ms.
-					clientAdjustedMilliseconds = DEFAULT_EXPIRE_TIME + temp.Expired - sw.ElapsedMilliseconds / 2;
+					clientAdjustedMilliseconds = DEFAULT_EXPIRE_TIME + timeSyncError.Expired - sw.ElapsedMilliseconds / 2;
 					responseAsJson = string.Empty;
 					request.Execute(url, ref responseAsJson);
 				}

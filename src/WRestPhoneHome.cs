@@ -10,7 +10,7 @@ namespace weldaVo.Work.Tools
   public class WRestPhoneHome : WRestApiBase
   {
     private const string OPERATION = "api/autoupdate";
-    private const string LAST_PHOHEHOME_FILENAME = "lastphonehome.json";
+    private const string LAST_PHONE_HOME_FILENAME = "lastphonehome.json";
     private const int LAST_PHONE_HOME_THRESHOLD_IN_MINUTES = 1440;
 
     public int Get(IAutoUpdateConfigure cfg)
@@ -81,7 +81,7 @@ namespace weldaVo.Work.Tools
 
     private string GetCachedPhoneHomeFileName()
     {
-      return System.IO.Path.Combine(WEnvironment.GetFolderPath(WEnvironment.SpecialFolder.UpdaterDownloads), LAST_PHOHEHOME_FILENAME);
+      return System.IO.Path.Combine(WEnvironment.GetFolderPath(WEnvironment.SpecialFolder.UpdaterDownloads), LAST_PHONE_HOME_FILENAME);
     }
 
     /// <summary>

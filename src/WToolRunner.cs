@@ -81,27 +81,27 @@ namespace weldaVo.Work.Tools
 
       sb.AppendLine(usage.Syntax.Replace("\n", Environment.NewLine));
 
-      var ts = usage.Arguments;
-      if (!String.IsNullOrEmpty(ts))
+      var text = usage.Arguments;
+      if (!String.IsNullOrEmpty(text))
       {
         sb.AppendLine();
-        sb.AppendLine(ts.Replace("\n", Environment.NewLine));
+        sb.AppendLine(text.Replace("\n", Environment.NewLine));
       }
 
-      ts = usage.Notes;
-      if (!String.IsNullOrEmpty(ts))
+      text = usage.Notes;
+      if (!String.IsNullOrEmpty(text))
       {
         sb.AppendLine();
-        sb.AppendLine(ts.Replace("\n", Environment.NewLine));
+        sb.AppendLine(text.Replace("\n", Environment.NewLine));
       }
 
-      ts = usage.Examples;
-      if (!String.IsNullOrEmpty(ts))
+      text = usage.Examples;
+      if (!String.IsNullOrEmpty(text))
       {
         sb.AppendLine();
         sb.AppendLine(Resources.IDS_LABEL_EXAMPLES);
         sb.AppendLine();
-        sb.AppendLine(ts.Replace("\n", Environment.NewLine));
+        sb.AppendLine(text.Replace("\n", Environment.NewLine));
       }
 
       WorkMessageBox.Show(sb.ToString(), usage.Caption, MessageBoxButtons.OK, MessageBoxIcon.None);
@@ -116,8 +116,7 @@ namespace weldaVo.Work.Tools
         {
           if (args != null)
           {
-            string ts = String.Join(" ", args);
-            Log.Debug("arguments: " + ts);
+            Log.Debug("arguments: " + String.Join(" ", args));
           }
 
           var sessionId = WorkProcess.GetCurrentProcess().SessionId;

@@ -75,12 +75,12 @@ namespace weldaVo.Work.Tools
 				var elapsed = DateTime.UtcNow - lastRepairAttemptTime;
 				if (elapsed.TotalMinutes > REPAIR_THRESHOLD_IN_MINUTES)
 				{
-					int result2 = AutoUpdateInstallerAgentFactory
+					int repairResult = AutoUpdateInstallerAgentFactory
 						.CreateUnattended(EInstallerType.Sxs)
 						.SilentRepair(infoProd, iniProd);
 					// 0 and 3010 are both treated as success, the latter as success with a pending
 					// reboot.
-					if ((result2 == 0) || (result2 == 3010))
+					if ((repairResult == 0) || (repairResult == 3010))
 						result = true;
 					else
 					{
@@ -150,7 +150,7 @@ namespace weldaVo.Work.Tools
 		/// </summary>
 		protected bool DownloadAttendedUpdates()
 		{
-			bool result = false;
+			bool failure = false;
 
 			foreach (var infoProd in UpdateConfigure.GetProductsInSelectedChannel())
 			{
@@ -166,11 +166,11 @@ namespace weldaVo.Work.Tools
 				if (!DownloadAndVerify(iniProd.BaseDownloadUrl, iniProd.ExecutableName, localFilePath, iniProd.Checksum))
 				{
 					Log.Error($"unattended download failed on product '{infoProd.Id}'");
-					result = true;
+					failure = true;
 				}
 			}
 
-			return !result;
+			return !failure;
 		}
 	}
 }

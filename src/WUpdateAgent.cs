@@ -46,8 +46,8 @@ namespace weldaVo.Work.Tools
 
 			// This first asks the registry. If that gives nothing, it reads the PE header of an
 			// Office executable.
-			string officeVersion = RegHandler.LocalMachine.GetOfficeBitness(RegHandler.ClassesRoot.GetOfficeVersion());
-			if (string.IsNullOrEmpty(officeVersion))
+			string officeBitness = RegHandler.LocalMachine.GetOfficeBitness(RegHandler.ClassesRoot.GetOfficeVersion());
+			if (string.IsNullOrEmpty(officeBitness))
 			{
 				Log.Debug("Outlook is not installed, check other office apps");
 				string officeAppPath = RegHandler.LocalMachine.GetOfficeAppPath();
@@ -67,9 +67,9 @@ namespace weldaVo.Work.Tools
 							// reported as x86.
 							var offset = BitConverter.ToInt32(buffer, PE_POINTER_OFFSET);
 							var machineType = BitConverter.ToUInt16(buffer, offset + MACHINE_OFFSET);
-							officeVersion = (machineType == MACHINE_TYPE_X64) ? "x64" : "x86";
+							officeBitness = (machineType == MACHINE_TYPE_X64) ? "x64" : "x86";
 						}
-						Log.Debug("office bitness: " + officeVersion);
+						Log.Debug("office bitness: " + officeBitness);
 					}
 					catch (Exception e)
 					{
@@ -82,9 +82,9 @@ namespace weldaVo.Work.Tools
 				}
 			}
 
-			CacheOfficeBitness(officeVersion);
+			CacheOfficeBitness(officeBitness);
 
-			return officeVersion;
+			return officeBitness;
 		}
 
 		private static bool GetCachedOfficeBitness(out string v)
