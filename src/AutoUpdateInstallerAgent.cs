@@ -36,8 +36,8 @@ namespace weldaVo.Work.Tools
           result = process.ExitCode;
           // 3010 is treated as success alongside 0, so a pending-reboot exit is not logged as a
           // failure.
-          if (((result == 0) ||
-              result == 3010))
+          if (((result == (int)WErrorConstants.ERROR_SUCCESS) ||
+              result == (int)WErrorConstants.ERROR_SUCCESS_REBOOT_REQUIRED))
           {
             Log.Info(string.Format("successfully installed product '{0}'", infoProd.Id));
           }

@@ -83,7 +83,7 @@ namespace weldaVo.Work.Tools
 
                     returnCode = installerProcess.ExitCode;
 
-                    if (returnCode == 0 || returnCode == 3010)
+                    if (returnCode == (int)WErrorConstants.ERROR_SUCCESS || returnCode == (int)WErrorConstants.ERROR_SUCCESS_REBOOT_REQUIRED)
                     {
                         Log.Info($"successfully installed prerequisite '{prerequisite.Id}'");
                     }

@@ -276,12 +276,12 @@ namespace weldaVo.Work.Tools
             var returnCode = installerAgent.Install(infoProd, iniProd, installPackageFilePath);
 
             // 3010 counts as success but sets RebootNeeded.
-            if (3010 == returnCode)
+            if ((int)WErrorConstants.ERROR_SUCCESS_REBOOT_REQUIRED == returnCode)
             {
                 this.RebootNeeded = true;
             }
 
-            return returnCode == 0 || returnCode == 3010;
+            return returnCode == (int)WErrorConstants.ERROR_SUCCESS || returnCode == (int)WErrorConstants.ERROR_SUCCESS_REBOOT_REQUIRED;
         }
 
         protected virtual bool ShouldRollbackProduct(LocalUpdateInfoProduct infoProd, LocalUpdateIniProduct iniProd)
@@ -310,11 +310,11 @@ namespace weldaVo.Work.Tools
                 }
             }
 
-            if (3010 == returnCode)
+            if ((int)WErrorConstants.ERROR_SUCCESS_REBOOT_REQUIRED == returnCode)
             {
                 this.RebootNeeded = true;
             }
-            else if (0 != returnCode)
+            else if ((int)WErrorConstants.ERROR_SUCCESS != returnCode)
             {
                 Log.Error("failed to rollback product '" + infoProd.Id + "'");
                 return false;
@@ -435,11 +435,11 @@ namespace weldaVo.Work.Tools
                 Log.Debug("install prerequisite '" + item.Id + "'");
                 var returnCode = installerAgent.Install(item, installPackageFilePath);
 
-                if (3010 == returnCode)
+                if ((int)WErrorConstants.ERROR_SUCCESS_REBOOT_REQUIRED == returnCode)
                 {
                     this.RebootNeeded = true;
                 }
-                else if (0 != returnCode)
+                else if ((int)WErrorConstants.ERROR_SUCCESS != returnCode)
                 {
                     have_error = true;
                 }

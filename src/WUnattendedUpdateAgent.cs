@@ -80,7 +80,7 @@ namespace weldaVo.Work.Tools
 						.SilentRepair(infoProd, iniProd);
 					// 0 and 3010 are both treated as success, the latter as success with a pending
 					// reboot.
-					if ((repairResult == 0) || (repairResult == 3010))
+					if ((repairResult == (int)WErrorConstants.ERROR_SUCCESS) || (repairResult == (int)WErrorConstants.ERROR_SUCCESS_REBOOT_REQUIRED))
 						result = true;
 					else
 					{
