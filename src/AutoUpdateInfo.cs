@@ -57,7 +57,7 @@ namespace weldaVo.Work.Tools
 			var centralizedConfigPath = Path.Combine(WEnvironment.GetFolderPath(WEnvironment.SpecialFolder.CentralizedConfigs), INFO_FILE_NAME);
 			// The control center copy wins only when the caller asks for it and the file exists;
 			// otherwise the update server is always used.
-			if (useControlCenterConfigs && WorkFile.Exists(Path.Combine(centralizedConfigPath)))
+			if (useControlCenterConfigs && WorkFile.Exists(centralizedConfigPath))
 			{
 				Log.Debug("use copy downloaded from control center");
 				// Overwrites any earlier download so a stale file is never parsed.

@@ -99,7 +99,7 @@ namespace weldaVo.Work.Tools
                 // now the app image on the toast
                 try
                 {
-                    var iconsDir = Path.Combine(WEnvironment.GetFolderPath(WEnvironment.SpecialFolder.weldaVoInstallerBits));
+                    var iconsDir = WEnvironment.GetFolderPath(WEnvironment.SpecialFolder.weldaVoInstallerBits);
                     if (!WorkDirectory.Exists(iconsDir))
                     {
                         Log.Debug(string.Format("create folder '{0}' for toast app image file", iconsDir));

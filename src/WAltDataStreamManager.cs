@@ -159,11 +159,11 @@ namespace weldaVo.Work.Tools
                     {
                         uint bytesRead = 0;
 
-                        pBuf = Marshal.AllocHGlobal((int)bufferSize);
+                        pBuf = Marshal.AllocHGlobal(bufferSize);
 
                         do
                         {
-                            NativeMethods.ZeroMemory(pBuf, (int)bufferSize);
+                            NativeMethods.ZeroMemory(pBuf, bufferSize);
                             uint cbBytesRead = 0;
                             bytesRead = NativeMethods.ReadFile(handle, pBuf, bufferSize, out cbBytesRead, null);
                             if (bytesRead > 0)

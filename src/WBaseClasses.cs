@@ -66,7 +66,7 @@ namespace weldaVo.Work.Tools
 
             // An empty array is returned instead of null, so callers can loop over the result
             // without a null check.
-            return sections ?? new string[0]; ;
+            return sections ?? new string[0];
         }
 
         // ini input format

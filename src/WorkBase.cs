@@ -548,7 +548,7 @@ namespace weldaVo.Work.Tools
         /// </summary>
         private void Init()
         {
-            String folder = Path.Combine(WEnvironment.GetFolderPath(WEnvironment.SpecialFolder.Logs));
+            String folder = WEnvironment.GetFolderPath(WEnvironment.SpecialFolder.Logs);
             if (!WorkDirectory.Exists(folder))
             {
                 WorkDirectory.CreateDirectory(folder);
