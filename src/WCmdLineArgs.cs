@@ -20,45 +20,45 @@ namespace weldaVo.Work.Tools
             Int32 index = 0;
             while (true)
             {
-                if (!GetNextToken(args, ref index, out var ptoken))
+                if (!GetNextToken(args, ref index, out var token))
                     break;
 
-                if (ptoken == "/debugger")
+                if (token == "/debugger")
                 {
                     Debugger = true;
-                }else if( ptoken == "/?" || ptoken == "/help")
+                }else if( token == "/?" || token == "/help")
                 {
                     Help = true;
-                }else if(ptoken == "/role")
+                }else if(token == "/role")
                 {
                     // /role takes the next non-empty token as its value, even if that token looks
                     // like another option.
-                    if (GetNextToken(args, ref index, out var nptoken))
-                        UserRole = nptoken;
+                    if (GetNextToken(args, ref index, out var role))
+                        UserRole = role;
                     else
                         Log.Warn("missing value for option /role in command line arguments");
-                }else if ( ptoken == "check_for_update" || ptoken == "check_json")
+                }else if ( token == "check_for_update" || token == "check_json")
                 {
                     CheckUpdate = true;
-                }else if(ptoken == "check_for_update_manual")
+                }else if(token == "check_for_update_manual")
                 {
                     CheckUpdateManual = true;
-                }else if(ptoken == "install_update")
+                }else if(token == "install_update")
                 {
                     InstallUpdate = true;
-                }else if(Int32.TryParse(ptoken, out var result ) && result > 0)
+                }else if(Int32.TryParse(token, out var result ) && result > 0)
                 {
                     UserSessionId = result;
-                }else if(ptoken == "cc_configs")
+                }else if(token == "cc_configs")
                 {
                     UseControlCenterConfigs = true;
-                }else if (ptoken == "self_update")
+                }else if (token == "self_update")
                 {
                     SelfUpdate = true;
                 }
                 else
                 {
-                    Log.Warn(@"unsupported command line argument '" + ptoken + @"', ignored.");
+                    Log.Warn(@"unsupported command line argument '" + token + @"', ignored.");
                 }
             }
         }
